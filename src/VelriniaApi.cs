@@ -185,6 +185,10 @@ namespace MposExport
                 UriKind.Absolute, out u) || u.UserInfo.Length != 0 || u.PathAndQuery != "/" || u.Fragment.Length != 0)
             { throw new InvalidOperationException("The executable must be built for an approved HTTPS service origin."); }
             Origin = u.GetLeftPart(UriPartial.Authority);
+#if DEBUG
+            // Plain http is for a Debug build talking to a server on this machine only.
+            IsLocalHttp = u.Scheme == Uri.UriSchemeHttp && u.IsLoopback;
+#endif
             if (u.Scheme != Uri.UriSchemeHttps && !IsLocalHttp)
                 throw new InvalidOperationException("The executable must be built for an approved HTTPS service origin.");
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
