@@ -84,31 +84,34 @@ namespace MposExport.Tests
     }
 
     /// <summary>
-    /// The real MainForm, run on its own UI thread as Program runs it. Controls are read and
-    /// clicked on that thread.
+    /// The real MainForm, shown on the one UI thread of the test run, which runs a message loop
+    /// as Program's Application.Run does. Controls are read and clicked on that thread.
     /// </summary>
     public sealed class Ui : IDisposable
     {
         public readonly MainForm Form;
-        readonly Thread _thread;
+        static readonly Control UiThread = StartUiThread();
+
+        static Control StartUiThread()
+        {
+            Control marshal = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                Application.EnableVisualStyles();
+                marshal = new Control(); marshal.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return marshal;
+        }
 
         public Ui()
         {
-            MainForm form = null;
-            Exception failure = null;
-            var shown = new ManualResetEventSlim();
-            _thread = new Thread(() =>
-            {
-                try { form = new MainForm(); }
-                catch (Exception ex) { failure = ex; shown.Set(); return; }
-                form.Shown += (s, e) => shown.Set();
-                Application.Run(form);
-            });
-            _thread.SetApartmentState(ApartmentState.STA);
-            _thread.Start();
-            Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "The form did not open.");
-            if (failure != null) throw failure;
-            Form = form;
+            Form = (MainForm)UiThread.Invoke((Func<MainForm>)(() => { var f = new MainForm(); f.Show(); return f; }));
         }
 
         public T Do<T>(Func<T> f) { return (T)Form.Invoke(f); }
@@ -129,7 +132,7 @@ namespace MposExport.Tests
             var until = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition())
             {
-                if (DateTime.UtcNow > until) throw new TimeoutException("Waited for " + what + ". Log:\n" + Log);
+                if (DateTime.UtcNow > until) throw new TimeoutException("Waited for " + what + ". Status: " + Status + " Dialog: " + Do(() => string.Join(",", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + "/" + f.Text + "/" + f.Visible))) + " Log:\n" + Log);
                 Thread.Sleep(100);
             }
         }
@@ -192,14 +195,6 @@ namespace MposExport.Tests
             Set("_server", "localhost,14330"); Set("_user", "sa"); Set("_password", password); Set("_database", database);
         }
 
-        public void Dispose()
-        {
-            if (_thread.IsAlive)
-            {
-                WaitFor(() => !Busy, "the operation to end before closing");
-                Do(() => Form.Close());
-                _thread.Join(TimeSpan.FromSeconds(30));
-            }
-        }
+        public void Dispose() { Do(() => Form.Close()); }
     }
 }
