@@ -9,7 +9,7 @@ imported rows per company in memory. Accounts and companies come from velrinia-a
     python3 stubs/velrinia.py [--port 5088] [--token-lifetime 3600] [--chunk-size 1048576] [--table-delay 0]
 
 --table-delay slows each imported table down (seconds) so that a person can watch and cancel.
-It prints "ready" once it listens.
+It prints "ready" once it listens, and each request it answers on standard error.
 """
 import argparse
 import datetime
@@ -253,9 +253,6 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(out)
 
     do_GET = do_POST = do_PUT = do_DELETE = handle_any
-
-    def log_message(self, *args):
-        pass
 
 
 class Server6(ThreadingHTTPServer):

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -44,23 +45,33 @@ namespace MposExport.Tests
             return dir.FullName;
         }
 
-        static Process Start(string script, string args)
+        /// <summary>
+        /// The request lines that the Velrinia stand-in answered since it started.
+        /// </summary>
+        public readonly List<string> Requests = new List<string>();
+
+        Process Start(string script, string args)
         {
             var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", script) + "\" " + args)
-            { UseShellExecute = false, RedirectStandardOutput = true });
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (Requests) Requests.Add(e.Data); };
+            p.BeginErrorReadLine();
             string line = p.StandardOutput.ReadLine();
             if (line == null || !line.StartsWith("ready")) throw new InvalidOperationException(script + " did not start.");
             return p;
         }
 
+        public int Count(params string[] parts) { lock (Requests) return Requests.Count(r => parts.All(r.Contains)); }
+
         /// <summary>
         /// (Re)starts the Velrinia stand-in with these options; the default build's origin names
         /// its port. A restart forgets every session, upload and job.
         /// </summary>
-        public void Velrinia(string args = "--chunk-size 2048", bool restart = false)
+        public void Velrinia(string args = "--chunk-size 1024", bool restart = false)
         {
             if (_velrinia != null && _velriniaArgs == args && !restart) return;
             Stop(ref _velrinia);
+            lock (Requests) Requests.Clear();
             _velrinia = Start("velrinia.py", args); _velriniaArgs = args;
         }
 
@@ -125,7 +136,10 @@ namespace MposExport.Tests
         public string Status { get { return Do(() => Get<Label>("_status").Text); } }
         public bool Busy { get { return Do(() => (bool)typeof(MainForm).GetField("_busy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form)); } }
         public void Set(string field, string text) { Do(() => Get<Control>(field).Text = text); }
-        public void Click(string field) { Do(() => Get<Button>(field).PerformClick()); }
+        /// <summary>
+        /// Posted, as a user's click is, so that a dialog it opens does not hold up the test.
+        /// </summary>
+        public void Click(string field) { Form.BeginInvoke((Action)(() => Get<Button>(field).PerformClick())); }
 
         public void WaitFor(Func<bool> condition, string what, int seconds = 60)
         {
@@ -156,7 +170,9 @@ namespace MposExport.Tests
             {
                 var controls = All(dialog).ToList();
                 string text = string.Join("\n", controls.OfType<TextBox>().Select(t => t.Text));
-                controls.OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
+                var target = controls.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
+                if (target == null) throw new InvalidOperationException("No " + button + " in " + dialog.GetType().Name + ": " + string.Join(",", controls.Select(c => c.GetType().Name + "=" + c.Text)));
+                target.PerformClick();
                 return text;
             });
         }
