@@ -28,6 +28,20 @@ namespace MposExport.Tests
         }
 
         [Fact]
+        public void MasterSectionsDriveTheParentBoxAndTableResolution()
+        {
+            using var ui = new Ui();
+            ui.SignIn();
+            ui.Do(() => ui.Get<CheckBox>("_chkTax").Checked = false);
+            Assert.Equal(CheckState.Indeterminate, ui.Do(() => ui.Get<CheckBox>("_includeMaster").CheckState));
+            ui.Click("_masterNone");
+            Assert.Equal(CheckState.Unchecked, ui.Do(() => ui.Get<CheckBox>("_includeMaster").CheckState));
+            Assert.False(ui.Do(() => ui.Get<CheckBox>("_chkItems").Checked || ui.Get<ComboBox>("_tableRes").Enabled));
+            ui.Do(() => ui.Get<CheckBox>("_includeMaster").Checked = true);
+            Assert.True(ui.Do(() => ui.Get<CheckBox>("_chkTax").Checked && ui.Get<ComboBox>("_tableRes").Enabled && !ui.Get<Button>("_masterAll").Enabled));
+        }
+
+        [Fact]
         public void ExportUploadConfirmAndMonitorFollowTheChosenScope()
         {
             using var ui = new Ui();

@@ -58,6 +58,11 @@ namespace MposExport.Tests
                 Assert.Equal(@"(local)\MSSQLMPOS", ui.Do(() => ui.Get<TextBox>("_server").Text));
                 ui.Click("_test"); ui.WaitIdle();
                 Assert.Contains("Connected. 20 table(s)", ui.Log);
+                // Custom fields come back after a visit to the preset.
+                ui.CustomSource();
+                ui.Do(() => ui.Get<ComboBox>("_sqlMode").SelectedIndex = 0);
+                ui.Do(() => ui.Get<ComboBox>("_sqlMode").SelectedIndex = 1);
+                Assert.Equal("localhost,14330", ui.Do(() => ui.Get<TextBox>("_server").Text));
             }
             Environment.SetEnvironmentVariable("MPOS_LOCAL_SQL_PASSWORD", null);
             using (var ui = new Ui())
