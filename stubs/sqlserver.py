@@ -99,11 +99,10 @@ def read_value(data, pos):
     """One TYPE_INFO and value of an RPC parameter; returns (value, next position)."""
     kind = data[pos]
     pos += 1
-    if kind in (0xE7, 0xA7, 0xEF, 0xAF):  # NVARCHAR, VARCHAR, NCHAR, CHAR
+    if kind == 0xE7:  # NVARCHAR: the statement, the declarations and text values
         maxlen = struct.unpack_from("<H", data, pos)[0]
         pos += 2 + 5
-        encoding = "utf-16-le" if kind in (0xE7, 0xEF) else "cp1252"
-        if maxlen == 0xFFFF:  # PLP: total length, then chunks until a zero-length one
+        if maxlen == 0xFFFF:  # NVARCHAR(MAX), sent as PLP: total length, then chunks until a zero-length one
             total = struct.unpack_from("<Q", data, pos)[0]
             pos += 8
             if total == 0xFFFFFFFFFFFFFFFF:
@@ -113,31 +112,20 @@ def read_value(data, pos):
                 size = struct.unpack_from("<I", data, pos)[0]
                 pos += 4
                 if size == 0:
-                    return raw.decode(encoding), pos
+                    return raw.decode("utf-16-le"), pos
                 raw += data[pos:pos + size]
                 pos += size
         size = struct.unpack_from("<H", data, pos)[0]
         pos += 2
         if size == 0xFFFF:
             return None, pos
-        return data[pos:pos + size].decode(encoding), pos + size
-    if kind in (0x26, 0x68, 0x6D, 0x6F):  # INTN, BITN, FLTN, DATETIMN
+        return data[pos:pos + size].decode("utf-16-le"), pos + size
+    if kind == 0x6F:  # DATETIMN
         size = data[pos + 1]
         pos += 2
-        raw = data[pos:pos + size]
-        pos += size
         if size == 0:
             return None, pos
-        if kind == 0x26:
-            return (raw[0] if size == 1 else struct.unpack("<" + {2: "h", 4: "i", 8: "q"}[size], raw)[0]), pos
-        if kind == 0x68:
-            return raw[0], pos
-        if kind == 0x6D:
-            return struct.unpack("<" + ("f" if size == 4 else "d"), raw)[0], pos
-        if size == 4:
-            days, minutes = struct.unpack("<HH", raw)
-            return to_datetime(days, minutes * 60 * 300), pos
-        return to_datetime(*struct.unpack("<iI", raw)), pos
+        return to_datetime(*struct.unpack_from("<iI", data, pos)), pos + size
     raise ValueError("Parameter type 0x%02X is not supported by the stand-in." % kind)
 
 
