@@ -127,14 +127,14 @@ namespace MposExport.Tests
 
         public T Do<T>(Func<T> f) { return (T)Form.Invoke(f); }
         public void Do(Action a) { Form.Invoke(a); }
-        public T Get<T>(string field) where T : class
+        public T Get<T>(string field)
         {
             return (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
         }
 
         public string Log { get { return Do(() => Get<TextBox>("_log").Text); } }
         public string Status { get { return Do(() => Get<Label>("_status").Text); } }
-        public bool Busy { get { return Do(() => (bool)typeof(MainForm).GetField("_busy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form)); } }
+        public bool Busy { get { return Do(() => Get<bool>("_busy")); } }
         public void Set(string field, string text) { Do(() => Get<Control>(field).Text = text); }
         /// <summary>
         /// Posted, as a user's click is, so that a dialog it opens does not hold up the test.
@@ -146,7 +146,7 @@ namespace MposExport.Tests
             var until = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition())
             {
-                if (DateTime.UtcNow > until) throw new TimeoutException("Waited for " + what + ". Status: " + Status + " Dialog: " + Do(() => string.Join(",", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + "/" + f.Text + "/" + f.Visible))) + " Log:\n" + Log);
+                if (DateTime.UtcNow > until) throw new TimeoutException("Waited for " + what + ". Status: " + Status + " Log:\n" + Log);
                 Thread.Sleep(100);
             }
         }
@@ -170,14 +170,12 @@ namespace MposExport.Tests
             {
                 var controls = All(dialog).ToList();
                 string text = string.Join("\n", controls.OfType<TextBox>().Select(t => t.Text));
-                var target = controls.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
-                if (target == null) throw new InvalidOperationException("No " + button + " in " + dialog.GetType().Name + ": " + string.Join(",", controls.Select(c => c.GetType().Name + "=" + c.Text)));
-                target.PerformClick();
+                controls.OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
                 return text;
             });
         }
 
-        static System.Collections.Generic.IEnumerable<Control> All(Control c)
+        static IEnumerable<Control> All(Control c)
         {
             foreach (Control child in c.Controls)
             {
@@ -205,10 +203,10 @@ namespace MposExport.Tests
         /// <summary>
         /// A Custom Connection to the SQL Server stand-in.
         /// </summary>
-        public void CustomSource(string database = "mPos", string password = Hosts.SqlPassword)
+        public void CustomSource(string password = Hosts.SqlPassword)
         {
             Do(() => Get<ComboBox>("_sqlMode").SelectedIndex = 1);
-            Set("_server", "localhost,14330"); Set("_user", "sa"); Set("_password", password); Set("_database", database);
+            Set("_server", "localhost,14330"); Set("_user", "sa"); Set("_password", password); Set("_database", "mPos");
         }
 
         public void Dispose() { Do(() => Form.Close()); }
