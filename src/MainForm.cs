@@ -107,8 +107,7 @@ namespace MposExport
         (string Server, int Auth, string User, string Database) _customSql;
         public MainForm()
         {
-            Text = "Velrinia - mpos Export";
-            ClientSize = new Size(560, 470); FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 9f);
+            FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 9f);
             _auth.Items.AddRange(new object[] { "SQL Server authentication", "Windows authentication" });
             _auth.SelectedIndex = 0;
             int y = 12;
