@@ -262,9 +262,8 @@ namespace MposExport
             int top = y;
             var destination = AddGroup(parent, "Destination", top, 12, columnWidth);
             int yy = 20;
-            string serviceText = "Velrinia service: " + _api.Origin;
             int dw = destination.ClientSize.Width - 24;
-            var service = new Label { Text = serviceText, AutoSize = true, MaximumSize = new Size(dw, 0), Location = new Point(12, yy) };
+            var service = new Label { Text = "Velrinia service: " + _api.Origin, AutoSize = true, MaximumSize = new Size(dw, 0), Location = new Point(12, yy) };
             // With wrapping, Height may not yet reflect the wrapped size, so the larger of it and
             // the preferred height is used.
             destination.Controls.Add(service); yy += Math.Max(service.Height, service.GetPreferredSize(new Size(dw, 0)).Height) + 8;
