@@ -291,7 +291,7 @@ namespace MposExport
             {
                 Account replacement = await SendAsync<Account>(HttpMethod.Post, "api/auth/refresh", null,
                     () => Json(new { accessToken = previous.AccessToken }), ct, authenticated: false, replay: true);
-                if (!Nullable.Equals(replacement != null ? replacement.UserId : (Guid?)null, previous.UserId))
+                if (!Nullable.Equals(replacement?.UserId, previous.UserId))
                     throw new InvalidOperationException("The renewed session is for a different account.");
                 AcceptAccount(replacement);
             }
